@@ -10,7 +10,7 @@ namespace LanviRel
     public interface IDDSerial
     {
         string GetComPortList();
-        string PortOpen(String comportConfig);
+        string PortOpen(String comportConfig, string mode);
         void PortClose();
         bool PortIsOpen { get; }
         string ReadGPGGA();
@@ -26,7 +26,7 @@ namespace LanviRel
     #endregion
 
     #region Class Implementation
-    public class DDSerial
+    public class DDSerial : IDDSerial
     {
         public DDSerial()
         {
