@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using SiriusComm;
 using Xunit;
@@ -88,6 +89,11 @@ namespace Tests
             Assert.Equal("001|Channel One|Artist 1|Title 1|Pop", sirius.GetChannelInfo(1));
             Assert.Equal("002|TWO|Artist 2|Title 2|Rock", sirius.GetChannelInfo(2));
             Assert.Equal("", sirius.GetChannelInfo(5));
+            File.WriteAllLines(radio, new[] { "7|SID42|80|60|90" }.Concat(Enumerable.Range(1, 250).Select(n => n + "|C" + n + "||Pop|A|T")));
+            IluaSirius fetching = new luaSirius();
+            fetching.PowerOn(0, 0);
+            while (fetching.GetStatus() == "Busy" || fetching.GetStatus() == "ChannelFetching") fetching.GetChannelInfo(250);
+            Assert.Equal("250|C250|A|T|Pop", fetching.GetChannelInfo(250));
         }
 
         [Fact]

@@ -77,6 +77,7 @@ namespace SiriusComm
         {
             byte MyMsg;
             bool exists;
+            lock (dtChannels)
             switch (EventID)
             {
                 case Sirius.EventConstants.SIRIUS_EVENT_ERROR_RADIO_NOT_FOUND:
@@ -351,6 +352,7 @@ namespace SiriusComm
             {
                 return "";
             }
+            lock (dtChannels)
             return ChannelList.ToString();
         }
 
@@ -360,6 +362,7 @@ namespace SiriusComm
             {
                 if (channel == 0)
                     channel = sirius.GetCurrentTunedChannel;
+                lock (dtChannels)
                 foreach (DataRow row in dtChannels.Rows)
                 {
                    if (Convert.ToByte(row[0].ToString(), 10) == channel)
@@ -407,6 +410,7 @@ namespace SiriusComm
             StringBuilder g = new StringBuilder(1000);
             if (sirius.IsPowered && channelFetchDone && dtChannels.Rows.Count > 0)
             {
+                lock (dtChannels)
                 foreach (DataRow row in dtChannels.Rows)
                 {
                     if (g.ToString().IndexOf(row["Genre"].ToString()) < 0)
@@ -422,6 +426,7 @@ namespace SiriusComm
             StringBuilder g = new StringBuilder(1000);
             if (sirius.IsPowered && channelFetchDone && dtChannels.Rows.Count > 0)
             {
+                lock (dtChannels)
                 foreach (DataRow row in dtChannels.Rows)
                 {
                     if (row["Genre"].ToString().ToUpper() == type.ToUpper())
