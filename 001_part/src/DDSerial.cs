@@ -62,10 +62,9 @@ namespace LanviRel
                 if (mySerialPort.IsOpen)
                     return "Error: Port is already Open";
                 
-                string[] configBits = new string[5]; // parse comma delimited config string
-
+                // parse comma delimited config string
                 // split into name,baud,databits,parity,stopbits
-                configBits = comportConfig.Split(',');
+                string[] configBits = comportConfig.Split(',');
 
                 // first element is comport name e.g. COM1
                 mySerialPort.PortName = configBits[0];
@@ -78,7 +77,7 @@ namespace LanviRel
                     int dataBits = Convert.ToInt32(configBits[2]);
 
                     if (dataBits == 7 || dataBits == 8 || dataBits == 9)
-                        mySerialPort.DataBits = Convert.ToInt32(dataBits);
+                        mySerialPort.DataBits = dataBits;
                     else
                         throw (new ArgumentException("Error: Invalid Databit size: 7,8,9 allowed"));
 
