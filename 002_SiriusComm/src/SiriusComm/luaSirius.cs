@@ -126,8 +126,8 @@ namespace SiriusComm
                         {                        
                             if (Convert.ToByte(row[0].ToString(), 10) == ChannelData.ChannelNumber)
                             {
-                               ChannelUpdateListBox(row , ChannelData);
-                               SongUpdateListBox(row, ChannelData) ;                               
+                               UpdateChannelRow(row , ChannelData);
+                               UpdateSongRow(row, ChannelData) ;                               
                                break;
                             }
                         }
@@ -142,8 +142,8 @@ namespace SiriusComm
                         {
                             if (Convert.ToByte(row[0].ToString(), 10) == currentChannel)
                             {
-                                ChannelUpdateListBox(row, ChannelData);
-                                SongUpdateListBox(row, ChannelData);
+                                UpdateChannelRow(row, ChannelData);
+                                UpdateSongRow(row, ChannelData);
                                 exists = true;
                                 break;
                             }
@@ -151,7 +151,7 @@ namespace SiriusComm
                     }
                     if (!exists)
                     {
-                        AddToListBox(ChannelData);                        
+                        AddChannelRow(ChannelData);                        
                         AddToChannelList(ChannelData);
                     }
                     if (fetchChannelInfo)
@@ -181,7 +181,7 @@ namespace SiriusComm
                         {
                             if (Convert.ToByte(row[0].ToString(), 10) == ChannelData.ChannelNumber)
                             {
-                                SongUpdateListBox(row, ChannelData );       
+                                UpdateSongRow(row, ChannelData );       
                                 break;
                             }
                         }
@@ -229,7 +229,7 @@ namespace SiriusComm
             }
         }
 
-        private void ChannelUpdateListBox(DataRow row, Sirius.SiriusChannelDataStructure ChannelData)
+        private void UpdateChannelRow(DataRow row, Sirius.SiriusChannelDataStructure ChannelData)
         {
             if (ChannelData.LongChannelName.Length > 0)
                 row[1] = ChannelData.LongChannelName;
@@ -244,7 +244,7 @@ namespace SiriusComm
             }
         }
 
-        private void SongUpdateListBox(DataRow row, Sirius.SiriusChannelDataStructure ChannelData)
+        private void UpdateSongRow(DataRow row, Sirius.SiriusChannelDataStructure ChannelData)
         {            
             row[2] = ChannelData.Artist;
             row[3] = ChannelData.Title;            
@@ -260,11 +260,11 @@ namespace SiriusComm
             return ret.Substring(ret.Length - 3, 3);
         }
 
-        private void AddToListBox(Sirius.SiriusChannelDataStructure ChannelData )
+        private void AddChannelRow(Sirius.SiriusChannelDataStructure ChannelData )
         {         
             DataRow r = dtChannels.NewRow();
             r[0] = ToChannelString(ChannelData.ChannelNumber);
-            ChannelUpdateListBox(r, ChannelData);           
+            UpdateChannelRow(r, ChannelData);           
             dtChannels.Rows.Add(r);
         }
 
